@@ -50,7 +50,7 @@ public static class Host
         return c;
     }
 
-    /// <summary>For each KSOX type: the overlay's size, its painted pixels, their bounding box (y from the
+    /// <summary>For each KSOX type: the overlay's size, its layers, its painted pixels, their bounding box (y from the
     /// bottom) and the colour at the box's centre.</summary>
     private static void PrintOverlay(ChaControl c)
     {
@@ -59,7 +59,7 @@ public static class Host
         foreach (TexType t in Enum.GetValues<TexType>()) {
             if (ksox == null || !ksox.Overlays.TryGetValue(t, out var o)) { Console.WriteLine($"  {t}: none"); continue; }
             var painted = (from y in Enumerable.Range(0, o.height) from x in Enumerable.Range(0, o.width) where o.GetPixel(x, y).a > 0 select (x, y)).ToList();
-            Console.Write($"  {t}: {o.width}x{o.height}, {painted.Count} painted");
+            Console.Write($"  {t}: {o.width}x{o.height}, {ksox.AdditionalTextures.Count(l => l.BindingType == t)} layer(s), {painted.Count} painted");
             if (painted.Count == 0) { Console.WriteLine(); continue; }
             int x0 = painted.Min(p => p.x), x1 = painted.Max(p => p.x), y0 = painted.Min(p => p.y), y1 = painted.Max(p => p.y);
             Console.WriteLine($", x {x0}..{x1}, y {y0}..{y1}, centre {o.GetPixel((x0 + x1) / 2, (y0 + y1) / 2)}");

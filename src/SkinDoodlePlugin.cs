@@ -266,6 +266,7 @@ namespace SkinDoodleMod
             // An empty folder leaves the previous stamps in place; stamps are replaced only when
             // at least one PNG is found.
             if (files.Length > 0) {
+                foreach (var b in customBrushes) Destroy(b);
                 customBrushes.Clear();
                 foreach (var f in files) {
                     byte[] data = File.ReadAllBytes(f);
@@ -297,9 +298,9 @@ namespace SkinDoodleMod
             doodleTex2D.ReadPixels(new Rect(0, 0, paintRT.width, paintRT.height), 0, 0);
             doodleTex2D.Apply();
             RenderTexture.active = null;
-            // Any earlier doodle layer is dropped by its tag first, so repeated applies never
-            // stack copies on the character.
-            controller.AdditionalTextures.RemoveAll(x => (x.Tag?.ToString() == "RealtimeDoodle"));
+            // Any earlier doodle layer of this type is dropped by its tag first, so repeated applies
+            // never stack copies on the character and the other type's doodle stays.
+            controller.AdditionalTextures.RemoveAll(x => (x.Tag?.ToString() == "RealtimeDoodle" && x.BindingType == currentTexType));
             // The same doodleTex2D object is reused for every apply; the value 999 is passed as
             // given.
             controller.AdditionalTextures.Add(new AdditionalTexture(doodleTex2D, currentTexType, "RealtimeDoodle", 999));

@@ -100,14 +100,16 @@ public class PluginTests
     }
 
     [Fact]
-    public void Layer_FacePaintsTheFaceOverlayOnItsOwnCanvas()
+    public void Layer_FacePaintsTheFaceOverlayOnItsOwnCanvasAndKeepsTheBodyDoodle()
     {
         Open();
+        Mouse(EventType.MouseDown, 150, 150);
         Click("Toggle [ ] フェイス");
         Assert.Contains("Texture 300x300", Show());
         Mouse(EventType.MouseDown, 150, 150);
         Assert.Equal((148, 151, 148, 151, 16), Painted(TexType.FaceOver));
-        Assert.Equal(TexType.FaceOver, Ksox().AdditionalTextures.Single().BindingType);
+        // The body's doodle stays on the character beside the face's.
+        Assert.Equal(new[] { TexType.BodyOver, TexType.FaceOver }, Ksox().AdditionalTextures.Select(l => l.BindingType));
     }
 
     [Fact]
