@@ -253,8 +253,7 @@ namespace SkinDoodleMod
         public void RefreshNearbyNPCs()
         {
             // 使用 HEdit.HEditData 找出所有可见角色
-            List<ChaControl> all = Singleton<HEditData>.Instance.charas.FindAll(x => x.visibleAll);
-            NearbyNPCs = all;
+            NearbyNPCs = Singleton<HEditData>.Instance.charas.FindAll(x => x.visibleAll);
             currentTargetIndex = 0;
         }
 
